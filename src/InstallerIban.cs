@@ -37,7 +37,7 @@ internal static class InstallerIban
 
     public static bool IsValid(string raw)
     {
-        string s = Normalize(raw).ToUpperInvariant();
+        string s = Normalize(raw);
         // Shorter than five characters would leave nothing after the country code and check digits
         // to rearrange.
         if (s.Length < 5 || !Lengths.TryGetValue(s[..2], out int expected) || s.Length != expected) return false;
@@ -59,7 +59,7 @@ internal static class InstallerIban
 
     public static string BankName(string raw)
     {
-        string s = Normalize(raw).ToUpperInvariant();
+        string s = Normalize(raw);
         if (s.StartsWith("GR") && s.Length >= 7)
             return GreekBanks.TryGetValue(s.Substring(4, 3), out string? name) ? name : $"Greek bank ({s.Substring(4, 3)})";
         // Non-Greek IBANs give only the four characters after the check digits as a code, or "" if
@@ -69,7 +69,7 @@ internal static class InstallerIban
 
     public static string Format(string raw)
     {
-        string s = Normalize(raw).ToUpperInvariant();
+        string s = Normalize(raw);
         var groups = new List<string>();
         // The last group may hold fewer than four characters.
         for (int i = 0; i < s.Length; i += 4) groups.Add(s.Substring(i, Math.Min(4, s.Length - i)));
