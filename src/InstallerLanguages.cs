@@ -861,7 +861,7 @@ public static class InstallerLanguages
             var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             // The loop stops at whichever is shorter, the key list or the row, so a row never
             // indexes past its own end. KeyOrder has 49 keys. The el and en rows fill all 49. The
-            // other rows stop after requiredFields at 34 entries, so their last 15 keys
+            // other rows stop after requiredFields at 35 entries, so their last 14 keys
             // (payloadMissing through finish) are simply not added to the map. Get then serves
             // those keys from English. Entries beyond the last key would be ignored without any
             // error.
